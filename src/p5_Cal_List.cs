@@ -483,7 +483,7 @@ namespace CalibrationApplication
                 // try connecting to the power sensor
                 ChangeTaskImageHandler(0, TASK_STATUS.IN_PROGRESS);
                 Thread.Sleep(250);
-                if (psDriver.USBPS_Connect((String)retreiveListEvent(RetreiveItem.APPLICATION_PATH)))
+                if (psDriver.USBPS_Connect((String)retreiveListEvent(RetreiveItem.comportNumber)))
                 {
                     ChangeTaskImageHandler(0, TASK_STATUS.PASSED);
                 }

@@ -154,8 +154,23 @@ namespace CalibrationApplication.Tests
         /// </summary>
         public void Enter()
         {
-            Directory.SetCurrentDirectory(Folder);
-            Environment.SetEnvironmentVariable("ALLUSERSPROFILE", Folder);
+            Enter(Folder);
+        }
+
+        /// <summary>
+        /// Makes a new empty folder the one the program writes to.
+        /// </summary>
+        public static void EnterNewFolder()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "calapp-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            Enter(folder);
+        }
+
+        private static void Enter(string folder)
+        {
+            Directory.SetCurrentDirectory(folder);
+            Environment.SetEnvironmentVariable("ALLUSERSPROFILE", folder);
         }
 
         public T Find<T>(string name) where T : Control
@@ -182,15 +197,16 @@ namespace CalibrationApplication.Tests
         }
 
         /// <summary>
-        /// Presses Start Power Cal and pumps until the run has ended, answering its dialogs.
+        /// Presses Start Power Cal and pumps, answering the run's dialogs, until the dialog that
+        /// ends the run (completed, cancelled or failed) has been answered; returns every dialog.
         /// </summary>
-        public string[] RunCalibration(Func<string, DialogResult> answer, int timeoutSeconds)
+        public string[] RunCalibration(Func<string, DialogResult> answer)
         {
+            string[] endings = { "Calibration Completed|", "|Ready to release DUT", "|Failed to complete the calibration" };
             using (DialogAnswerer answerer = new DialogAnswerer(answer))
             {
                 Click("button1");
-                // The run ends by enabling Next, from the worker thread.
-                Gui.PumpUntil(() => Find<Button>("btnNext").Enabled, timeoutSeconds);
+                Gui.PumpUntil(() => answerer.Seen.Any(d => endings.Any(d.StartsWith)), 600);
                 return answerer.Seen;
             }
         }
@@ -198,6 +214,48 @@ namespace CalibrationApplication.Tests
         public int TaskImage(int task)
         {
             return Find<Label>("taskImg" + task).ImageIndex;
+        }
+    }
+}
+
+namespace CalibrationApplication.Tests
+{
+    /// <summary>
+    /// One whole calibration with the stand-in's sensor chosen and every dialog answered OK,
+    /// shared by the tests of the jobs that follow a calibration. Use it on the Gui thread;
+    /// taking the session makes its folder the one the program writes to.
+    /// </summary>
+    internal static class Calibrated
+    {
+        private static WizardSession session;
+        private static string[] dialogs;
+
+        public static WizardSession Session
+        {
+            get
+            {
+                Run();
+                session.Enter();
+                return session;
+            }
+        }
+
+        public static string[] Dialogs
+        {
+            get { Run(); return dialogs; }
+        }
+
+        private static void Run()
+        {
+            if (session != null)
+            {
+                return;
+            }
+            session = new WizardSession();
+            session.GoToCalibrationPage(chooseSensor: true);
+            dialogs = session.RunCalibration(d => DialogResult.OK);
+            // The run enables Next last, after its completion dialog.
+            Gui.PumpUntil(() => session.Find<Button>("btnNext").Enabled || !dialogs.Last().StartsWith("Calibration Completed|"), 30);
         }
     }
 }
