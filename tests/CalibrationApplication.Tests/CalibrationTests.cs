@@ -94,7 +94,7 @@ namespace CalibrationApplication.Tests
         {
             Gui.Run(() =>
             {
-                WizardSession.EnterNewFolder();
+                WizardSession.Enter(WizardSession.NewFolder());
                 FlatPwrCalData data = new FlatPwrCalData();
                 VesuviusSerializedCalData.TIME_STAMP_STRUCT stamp = new VesuviusSerializedCalData.TIME_STAMP_STRUCT { Year = 2026, Date = 14, Month = 12, Hour = 23, Minute = 59, Second = 58 };
                 data.FwdFlatPowerCal.time_stamp = stamp;

@@ -122,12 +122,11 @@ namespace CalibrationApplication.Tests
     /// </summary>
     internal sealed class WizardSession
     {
-        public readonly string Folder = Path.Combine(Path.GetTempPath(), "calapp-" + Guid.NewGuid().ToString("N"));
+        public readonly string Folder = NewFolder();
         public readonly Form1 Form;
 
         public WizardSession()
         {
-            Directory.CreateDirectory(Folder);
             Enter();
             Form = new Form1();
             Form.Show();
@@ -157,17 +156,17 @@ namespace CalibrationApplication.Tests
             Enter(Folder);
         }
 
-        /// <summary>
-        /// Makes a new empty folder the one the program writes to.
-        /// </summary>
-        public static void EnterNewFolder()
+        public static string NewFolder()
         {
             string folder = Path.Combine(Path.GetTempPath(), "calapp-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
-            Enter(folder);
+            return folder;
         }
 
-        private static void Enter(string folder)
+        /// <summary>
+        /// Makes the folder the one the program writes to: working directory and ALLUSERSPROFILE.
+        /// </summary>
+        public static void Enter(string folder)
         {
             Directory.SetCurrentDirectory(folder);
             Environment.SetEnvironmentVariable("ALLUSERSPROFILE", folder);
