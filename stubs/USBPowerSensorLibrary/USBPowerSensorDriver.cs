@@ -23,8 +23,6 @@ namespace USBPowerSensorLibrary
         private Random noise = new Random(5630);
 
         private bool connected;
-        private bool started;
-        private double frequencyGHz;
 
         /// <summary>
         /// Rated frequency range of the sensor.
@@ -55,17 +53,17 @@ namespace USBPowerSensorLibrary
         public void USBPS_Disconnect()
         {
             connected = false;
-            started = false;
         }
 
+        /// <summary>
+        /// The simulated sensor reads at any time while connected; it needs no start or stop.
+        /// </summary>
         public void USBPS_SendStart(bool continuous = true)
         {
-            started = connected;
         }
 
         public void USBPS_SendStop()
         {
-            started = false;
         }
 
         /// <summary>
@@ -90,9 +88,11 @@ namespace USBPowerSensorLibrary
         {
         }
 
+        /// <summary>
+        /// The simulated sensor's reading does not depend on the frequency it is set to.
+        /// </summary>
         public void USBPS_SetFrequency(double frequency_GHz)
         {
-            frequencyGHz = frequency_GHz;
         }
 
         /// <summary>
