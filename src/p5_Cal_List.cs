@@ -1444,6 +1444,7 @@ namespace CalibrationApplication
             catch (Exception ex)
             {
                 // Any other failure leaves Send disabled and reports the message.
+                sw.Close();
                 p5_Cal_CalButtonHandler(false);
                 MessageBox.Show("Failed to complete the calibration " + ex.Message);
             }

@@ -144,7 +144,7 @@ namespace CalibrationApplication.Tests
         }
 
         [Fact]
-        public void NoSensorChosen_FailsFirstTaskAndTheRun()
+        public void NoSensorChosen_FailsFirstTaskAndTheRunEachTime()
         {
             Gui.Run(() =>
             {
@@ -157,6 +157,8 @@ namespace CalibrationApplication.Tests
                 Assert.Equal(0, session.TaskImage(0));
                 Assert.False(session.Find<Button>("btnSendCalData").Enabled);
                 Assert.False(File.Exists(session.CalOutPath));
+                // A second press in the same minute opens the same CSV log and fails the same way.
+                Assert.StartsWith("|Failed to complete the calibration", session.RunCalibration(d => DialogResult.OK).Last());
                 session.Click("btnCancel");
             });
         }
