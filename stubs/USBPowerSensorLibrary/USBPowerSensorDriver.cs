@@ -20,7 +20,7 @@ namespace USBPowerSensorLibrary
         /// </summary>
         private const double NoiseAmplitude_dB = 0.01;
 
-        private Random noise = new Random(5630);
+        private Random noise = new Random(4127);
 
         private bool connected;
 

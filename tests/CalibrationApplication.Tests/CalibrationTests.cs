@@ -136,7 +136,7 @@ namespace CalibrationApplication.Tests
                 Assert.Equal("|Ready to release DUT Cancel called from Power Sensor Low Frequency Limit Check.", dialogs.Last());
                 Gui.PumpUntil(() => session.Find<Button>("btnNext").Enabled, 30);
                 Assert.False(session.Find<Button>("btnSendCalData").Enabled);
-                Assert.False(File.Exists(session.CalOutPath));
+                Assert.Empty(session.CalOutFiles);
                 // Next reads Finish on the calibration page and closes the program.
                 session.Click("btnNext");
                 Assert.True(session.Form.IsDisposed);
@@ -156,7 +156,7 @@ namespace CalibrationApplication.Tests
                 Assert.StartsWith("|Failed to complete the calibration", dialogs.Last());
                 Assert.Equal(0, session.TaskImage(0));
                 Assert.False(session.Find<Button>("btnSendCalData").Enabled);
-                Assert.False(File.Exists(session.CalOutPath));
+                Assert.Empty(session.CalOutFiles);
                 // A second press in the same minute opens the same CSV log and fails the same way.
                 Assert.StartsWith("|Failed to complete the calibration", session.RunCalibration(d => DialogResult.OK).Last());
                 session.Click("btnCancel");

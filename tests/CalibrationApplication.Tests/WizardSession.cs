@@ -133,9 +133,12 @@ namespace CalibrationApplication.Tests
             Gui.PumpUntil(() => CurrentPage != null, 30);
         }
 
-        public string CalOutPath
+        /// <summary>
+        /// Every Cal.out the program has written in this session's folder.
+        /// </summary>
+        public string[] CalOutFiles
         {
-            get { return Path.Combine(Folder, "Application Data", "National Instruments", "NI-VNA", "Cal.out"); }
+            get { return Directory.GetFiles(Folder, "Cal.out", SearchOption.AllDirectories); }
         }
 
         public Control CurrentPage
