@@ -298,9 +298,9 @@ namespace CalibrationApplication
             }
  
             /**********************************/
-            dSlope = (double)(high_volt_mod - low_volt_mod) / (double)(FOSC1_TOP - FOSC1_BOTTOM);
-            // The slope above subtracts in uint before converting, so it needs high_volt_mod >=
-            // low_volt_mod; a falling pair wraps to about 4.29e9. Example with the default table:
+            dSlope = ((double)high_volt_mod - (double)low_volt_mod) / (double)(FOSC1_TOP - FOSC1_BOTTOM);
+            // The slope above subtracts in double, so a falling pair gives a negative slope instead
+            // of wrapping in uint. Example with the default table:
             // FOSC1 = 2600 gives slope (581 - 456) / 250 = 0.5 and offset 456 - 1250 = -794. Then
             // 0.5 + 1300 - 794 = 506.5, and the cast truncates this to 506, so adding 0.5 rounds
             // to nearest.

@@ -617,8 +617,7 @@ namespace CalibrationApplication
       /// The handshake order matters: wait for any bulk transfer to finish, clear buffer-full,
       /// raise the wait flag, send the prepare message, wait for the firmware to drop the wait flag
       /// and leave busy, then send the table. Sending the table before the firmware clears the wait
-      /// flag would race its preparation. The method always returns true, whatever the individual
-      /// steps report.
+      /// flag would race its preparation. The method returns false if any of the writes fails.
       /// </summary>
       public bool SendFlatPowerCal(ref byte[] Data, ref int NumberOfBytes)
       {
@@ -626,20 +625,20 @@ namespace CalibrationApplication
          {
          } while (BulkTransferInProgress() == true);
 
-         WriteBufferFull(0);
-         WriteWaitFlag(1);
-         PrepareForFlatPowerCalibrationValues();
+         bool bSuccess = WriteBufferFull(0);
+         bSuccess &= WriteWaitFlag(1);
+         bSuccess &= PrepareForFlatPowerCalibrationValues();
          do
          {  // Burns CPU while we wait...
          } while (WaitFlag() == true);
          do
          {  // Burns CPU while we wait...
          } while (Busy() == true);
-         WriteSettingData(ref Data, ref NumberOfBytes);
+         bSuccess &= WriteSettingData(ref Data, ref NumberOfBytes);
          do
          {
          } while (BulkTransferInProgress() == true);
-         return true;
+         return bSuccess;
       }
 
       public unsafe bool UpdateDateTimeStamp()
@@ -664,25 +663,26 @@ namespace CalibrationApplication
             Data[n] = *(pStructParser + n);
          }
 
-         // This uses the same handshake as SendFlatPowerCal. The method always returns true.
+         // This uses the same handshake as SendFlatPowerCal, and also returns false if any of the
+         // writes fails.
          do
          {
          } while (BulkTransferInProgress() == true);
 
-         WriteBufferFull(0);
-         WriteWaitFlag(1);
-         PrepareForTimeStamp();
+         bool bSuccess = WriteBufferFull(0);
+         bSuccess &= WriteWaitFlag(1);
+         bSuccess &= PrepareForTimeStamp();
          do
          {  // Burns CPU while we wait...
          } while (WaitFlag() == true);
          do
          {  // Burns CPU while we wait...
          } while (Busy() == true);
-         WriteSettingData(ref Data, ref nsize);
+         bSuccess &= WriteSettingData(ref Data, ref nsize);
          do
          {
          } while (BulkTransferInProgress() == true);
-         return true;
+         return bSuccess;
       }
 
       public bool SetSingleFrequency()
@@ -1002,14 +1002,14 @@ namespace CalibrationApplication
          lock (AccessLock)
          {
             // Each byte goes out as its own driver call, to Address + indx. A multi-byte value
-            // therefore occupies consecutive register addresses, low byte first. bSuccess reflects
-            // only the last byte written, so an earlier failed byte is hidden if a later one
-            // succeeds. With numBytes of 0 no call is made and the result is false.
+            // therefore occupies consecutive register addresses, low byte first. bSuccess is true
+            // only if every byte is written: a failed byte is not undone by a later one. With
+            // numBytes of 0 no call is made and the result is false.
             for (int indx = 0; indx < numBytes; ++indx)
             {
                if (WD_Vesuvius_Write_Byte(DeviceIdx, (WD_Vesuvius_Request_Mode)myRequest, (UInt32)(Address + indx), ref Data[indx]) != WD_Vesuvius_RetType.WD_VESUVIUS_STATUS_OK)
                   bSuccess = false;
-               else
+               else if (indx == 0)
                   bSuccess = true;
             }
          }
@@ -1024,14 +1024,14 @@ namespace CalibrationApplication
          
          lock (AccessLock)
          {
-            // Reads byte by byte from consecutive addresses. As with USBWrite, only the last
-            // byte's status is returned, and numBytes of 0 returns false. Data must hold at least
+            // Reads byte by byte from consecutive addresses. As with USBWrite, the result is true
+            // only if every byte is read, and numBytes of 0 returns false. Data must hold at least
             // numBytes elements, or indexing throws.
             for( int indx = 0; indx < numBytes; ++indx )
             {
                if (WD_Vesuvius_Read_Byte(DeviceIdx, WD_Vesuvius_Request_Mode.REQUEST_REGISTER_RAM, (UInt32)(Address + indx), ref Data[indx]) != WD_Vesuvius_RetType.WD_VESUVIUS_STATUS_OK)
                   bSuccess = false;
-               else
+               else if (indx == 0)
                   bSuccess = true;
             }
          }

@@ -55,7 +55,7 @@ namespace CalibrationApplication
         /// <summary>
         /// Used as the starting folder when loading a file.
         /// </summary>
-        string ApplicationPath = Application.ExecutablePath;
+        string ApplicationPath = Application.StartupPath;
 
         public ExternalInputTable()
         {
@@ -364,7 +364,8 @@ namespace CalibrationApplication
 
         private void loadFrequenciesToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            openFileDialog1.Filter = "CSV files (*.csv)|*.csv|Excel Files (*.xls)|*.xls";
+            // Only text files are offered: each line is read as text.
+            openFileDialog1.Filter = "CSV files (*.csv)|*.csv";
 
             openFileDialog1.InitialDirectory = ApplicationPath;
 
@@ -374,16 +375,14 @@ namespace CalibrationApplication
         }
 
         /// <summary>
-        /// Runs only when the user confirms a file. Each line must hold a single number, or the
-        /// parse throws.
+        /// Runs only when the user confirms a file. Blank lines are skipped, and each other line
+        /// gives the number in its first comma-separated field. A file with a line whose first
+        /// field is not a number is refused with a message, and the grid keeps its rows.
         /// </summary>
         private void openFileDialog1_FileOk(object sender, CancelEventArgs e)
         {
             string filePath = openFileDialog1.FileName;
-            StreamReader sr = new StreamReader(filePath);
-
-            // Rows from the file replace the grid contents rather than adding to them.
-            dataGridView1.Rows.Clear();
+            List<string> rows = new List<string>();
             
             // Frequencies in the file are in Hz and are shown in MHz. For example, 2500000000
             // becomes 2500.
@@ -394,14 +393,35 @@ namespace CalibrationApplication
                 dataPointUnits = 1;
 
 
-            while (!sr.EndOfStream)
+            // The reader is closed also when a line is refused.
+            using (StreamReader sr = new StreamReader(filePath))
             {
-                string tmp = sr.ReadLine();
-                string tmp2;
-                double res = double.Parse(tmp2 = tmp.TrimEnd('\n'));
-                // The value is stored as text, the same way typed entries are, so validation reads
-                // both alike.
-                dataGridView1.Rows.Add((res / (dataPointUnits)).ToString());
+                while (!sr.EndOfStream)
+                {
+                    string tmp = sr.ReadLine();
+                    string tmp2;
+                    double res;
+                    if (tmp.Trim().Length == 0)
+                    {
+                        continue;
+                    }
+                    if (!double.TryParse(tmp2 = tmp.TrimEnd('\n').Split(',')[0], out res))
+                    {
+                        MessageBox.Show("Not a number in " + filePath + ": " + tmp);
+                        e.Cancel = true;
+                        return;
+                    }
+                    // The value is stored as text, the same way typed entries are, so validation
+                    // reads both alike.
+                    rows.Add((res / (dataPointUnits)).ToString());
+                }
+            }
+
+            // Rows from the file replace the grid contents rather than adding to them.
+            dataGridView1.Rows.Clear();
+            foreach (string row in rows)
+            {
+                dataGridView1.Rows.Add(row);
             }
         }
     }

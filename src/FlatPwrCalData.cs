@@ -309,10 +309,12 @@ namespace CalibrationApplication
             int* ptrPacket;
 
             Marshal.StructureToPtr(FwdFlatPowerCal.time_stamp, pinnedPacketPtr, false);
-            pinnedPacket.Free();
             ptrPacket = (int*)(void*)pinnedPacketPtr;
 
-            return Calc_CheckSum(SIZEOF_TimeStamp_VAR, ptrPacket);
+            // The pin is held until the sum is read, so the array cannot move under the pointer.
+            int checksum = Calc_CheckSum(SIZEOF_TimeStamp_VAR, ptrPacket);
+            pinnedPacket.Free();
+            return checksum;
         }
 
         /// <summary>

@@ -150,8 +150,8 @@ namespace CalibrationApplication
         /// </summary>
         public void Serialize()
         {
-            // Every failure, including I/O errors, is swallowed, so a caller cannot tell whether
-            // Cal.out was written.
+            // Every failure, including I/O errors, is passed on to the caller, so Cal.out is never
+            // taken as written when it was not.
             try
             {
                 //The directory must exist before the file can be written
@@ -159,14 +159,17 @@ namespace CalibrationApplication
                 {
                     System.IO.Directory.CreateDirectory(Environment.GetEnvironmentVariable("ALLUSERSPROFILE") + NI_DIRECTORY);
                 }
-                // FileMode.Create replaces any existing calibration file at sFilePath.
-                FileStream fileOutput = new FileStream(sFilePath, FileMode.Create);
-                BinaryFormatter binaryFormat = new BinaryFormatter();
-                binaryFormat.Serialize(fileOutput, this);
-                fileOutput.Close();
+                // FileMode.Create replaces any existing calibration file at sFilePath. The file is
+                // closed also when writing fails.
+                using (FileStream fileOutput = new FileStream(sFilePath, FileMode.Create))
+                {
+                    BinaryFormatter binaryFormat = new BinaryFormatter();
+                    binaryFormat.Serialize(fileOutput, this);
+                }
             }
-            catch
+            catch (Exception ex)
             {
+                throw new IOException("The calibration data was not saved: " + ex.Message, ex);
             }
         }
 
@@ -182,13 +185,15 @@ namespace CalibrationApplication
             // not an exception.
             try
             {
-                FileStream fs = new FileStream(sFilePath, FileMode.Open);
-                BinaryFormatter bf = new BinaryFormatter();
-                // The binder has to be set before Deserialize so that the type check applies to
-                // every object in the file.
-                bf.Binder = new CalDataBinder();
-                p = (VesuviusSerializedCalData)bf.Deserialize(fs);
-                fs.Close();
+                // The file is closed also when deserialization throws.
+                using (FileStream fs = new FileStream(sFilePath, FileMode.Open))
+                {
+                    BinaryFormatter bf = new BinaryFormatter();
+                    // The binder has to be set before Deserialize so that the type check applies
+                    // to every object in the file.
+                    bf.Binder = new CalDataBinder();
+                    p = (VesuviusSerializedCalData)bf.Deserialize(fs);
+                }
             }
             catch
             {

@@ -101,6 +101,10 @@ namespace CalibrationApplication
         public Double[] Frequencies;
         
         private Boolean bCancel;
+        /// <summary>
+        /// The calibration run's thread. Start Power Cal starts no second run while it is alive.
+        /// </summary>
+        private Thread myThread;
 
         private USBPowerSensorLibrary.USBPowerSensorDriver psDriver;
         private IMobius MobiusUSB;
@@ -233,20 +237,26 @@ namespace CalibrationApplication
         #region Methods
         private void button1_Click(object sender, EventArgs e)
         {
+            // A press while a run is going is ignored, so that one run alone drives the sensor,
+            // the instrument and FPC.
+            if (myThread != null && myThread.IsAlive)
+            {
+                return;
+            }
             bCancel = false;         
             // The calibration runs off the UI thread so the form stays responsive. bCancel is
             // cleared before each run.
-            Thread myThread = new Thread(InitiateCalProcessNewMethod );
+            myThread = new Thread(InitiateCalProcessNewMethod );
             myThread.Start();     
         }
 
 
         private string CreateFileName(CalibrationLibrary.SweepDirection sweepd)
-        { // create the .csv filename  mmdd_hmm.csv 
+        { // create the .csv filename  mmdd_hhmm.csv 
             string fileName;
             DateTime myDT = DateTime.Now;
-            // Date and time parts are not zero-padded. Example: Jan 11 at 14:05 gives "111_145".
-            string tstamp  = myDT.Month.ToString() + myDT.Day.ToString() + "_" + myDT.Hour.ToString() + myDT.Minute.ToString();
+            // Each date and time part takes two digits. Example: Jan 11 at 14:05 gives "0111_1405".
+            string tstamp  = myDT.Month.ToString("00") + myDT.Day.ToString("00") + "_" + myDT.Hour.ToString("00") + myDT.Minute.ToString("00");
             if (sweepd == SweepDirection.FORWARD)
             {
                 fileName = "fwd_" + tstamp + ".csv";
@@ -490,8 +500,11 @@ namespace CalibrationApplication
 
                 else
                 {
-                    // failed to connect to the power sensor
+                    // failed to connect to the power sensor: the run stops, like the other failed
+                    // steps
                     ChangeTaskImageHandler(0, TASK_STATUS.FAILED);
+                    sw.Close();
+                    return;
                 }
                 Thread.Sleep(100);
 
@@ -529,6 +542,9 @@ namespace CalibrationApplication
                     if (!MobiusUSB.DownloadUSBFirmware())
                     {
                         ChangeTaskImageHandler(3, TASK_STATUS.FAILED);
+                        sw.Close();
+                        psDriver.USBPS_SendStop();
+                        psDriver.USBPS_Disconnect();
                         return;
                     }
                     this.FirmwareLoaded = true;
@@ -548,6 +564,9 @@ namespace CalibrationApplication
 
 
                     ChangeTaskImageHandler(4, TASK_STATUS.FAILED);
+                    sw.Close();
+                    psDriver.USBPS_SendStop();
+                    psDriver.USBPS_Disconnect();
                     return;
                 }
 
@@ -881,8 +900,8 @@ namespace CalibrationApplication
                                     // A flip means both side flags changed since the last stored
                                     // state, that is, the reading crossed the target. Flips only
                                     // count toward powCounter while powFlag shows the previous
-                                    // step was also a flip. Any non-flip step resets the counter
-                                    // and records the new side.
+                                    // step was also a flip. Every step records the new side, and
+                                    // any non-flip step resets the counter.
                                     if (prevOverPwr != bOverPowerTarget && prevUnderPwr != bUnderPowerTarget)// the power flipped to the other side of the target
                                     {
                                         powBit = 1;
@@ -895,6 +914,8 @@ namespace CalibrationApplication
                                     if (powBit == 1 && powFlag == 1)
                                     {
                                         powCounter++;
+                                        prevUnderPwr = bUnderPowerTarget;
+                                        prevOverPwr = bOverPowerTarget;
 
                                         if (powCounter > 1)
                                         {
@@ -1196,7 +1217,7 @@ namespace CalibrationApplication
                                             // Extrapolates from the measured row. Example:
                                             // attenuator 200 with stored power -400 and target
                                             // -6.0 gives 200 - (-6 - -4) * 10 = 220.
-                                            fwdAtten = (Int16)(rev_calAttenuator - ((Double)oldpowerTgt - rev_estiPower / 100) * VSV_HP_STOPPWR);
+                                            fwdAtten = (Int16)(rev_calAttenuator - ((Double)oldpowerTgt - rev_estiPower / 100.0) * VSV_HP_STOPPWR);
                        
                                             if (fwdAtten > MAX_ATT)
                                             {
@@ -1443,8 +1464,11 @@ namespace CalibrationApplication
             }
             catch (Exception ex)
             {
-                // Any other failure leaves Send disabled and reports the message.
+                // Any other failure closes the log, stops and disconnects the sensor, leaves Send
+                // disabled and reports the message.
                 sw.Close();
+                psDriver.USBPS_SendStop();
+                psDriver.USBPS_Disconnect();
                 p5_Cal_CalButtonHandler(false);
                 MessageBox.Show("Failed to complete the calibration " + ex.Message);
             }
@@ -1720,7 +1744,7 @@ namespace CalibrationApplication
             OpenFileDialog openDialog = new OpenFileDialog();
             try
             {
-                openDialog.InitialDirectory = Application.ExecutablePath;
+                openDialog.InitialDirectory = Application.StartupPath;
                 openDialog.Filter = "CSV files (*.csv)|*.csv";
                 if (openDialog.ShowDialog() == DialogResult.OK)
                 {
@@ -1821,7 +1845,7 @@ namespace CalibrationApplication
                 }
                 else
                 {
-                    this.calDataSendSucess = true;
+                    this.calDataSendSucess = false;
                     MessageBox.Show("failed");
                 }
 

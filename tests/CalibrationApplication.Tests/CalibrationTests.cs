@@ -124,15 +124,38 @@ namespace CalibrationApplication.Tests
         }
 
         [Fact]
-        public void CancelOnRangeAlert_EndsRunWithSendDisabled()
+        public void FlatPowerTable_SaveThatFailsIsReportedToTheCaller()
+        {
+            Gui.Run(() =>
+            {
+                string folder = WizardSession.NewFolder();
+                WizardSession.Enter(folder);
+                // The profile folder is a file, so no folder can be made under it.
+                string profile = Path.Combine(folder, "profile");
+                File.WriteAllText(profile, "");
+                Environment.SetEnvironmentVariable("ALLUSERSPROFILE", profile);
+
+                Assert.Throws<IOException>(() => new FlatPwrCalData().Serialize());
+            });
+        }
+
+        [Fact]
+        public void StartPressedTwiceThenCancelOnRangeAlert_OneRunEndsWithSendDisabled()
         {
             Gui.Run(() =>
             {
                 WizardSession session = new WizardSession();
                 session.GoToCalibrationPage(chooseSensor: true);
 
+                // RunCalibration presses Start Power Cal a second time while this run is going,
+                // in another working folder, as a press in a later minute would get a CSV log of
+                // its own.
+                session.Click("button1");
+                Gui.PumpUntil(() => session.TaskImage(0) == 2, 30);
+                Directory.SetCurrentDirectory(WizardSession.NewFolder());
                 string[] dialogs = session.RunCalibration(d => d.StartsWith("Alert") ? DialogResult.Cancel : DialogResult.OK);
 
+                Assert.Equal(1, dialogs.Count(d => d.StartsWith("Power Sensor Zero Cal|")));
                 Assert.Equal("|Ready to release DUT Cancel called from Power Sensor Low Frequency Limit Check.", dialogs.Last());
                 Gui.PumpUntil(() => session.Find<Button>("btnNext").Enabled, 30);
                 Assert.False(session.Find<Button>("btnSendCalData").Enabled);
@@ -144,21 +167,28 @@ namespace CalibrationApplication.Tests
         }
 
         [Fact]
-        public void NoSensorChosen_FailsFirstTaskAndTheRunEachTime()
+        public void NoSensorChosen_FailsFirstTaskAndStopsTheRun()
         {
             Gui.Run(() =>
             {
                 WizardSession session = new WizardSession();
                 session.GoToCalibrationPage(chooseSensor: false);
 
-                string[] dialogs = session.RunCalibration(d => DialogResult.OK);
+                using (DialogAnswerer answerer = new DialogAnswerer(d => DialogResult.OK))
+                {
+                    session.Click("button1");
+                    Gui.PumpUntil(() => session.TaskImage(0) == 0, 30);
+                    DateTime settled = DateTime.Now.AddSeconds(2);
+                    Gui.PumpUntil(() => DateTime.Now > settled, 30);
 
-                Assert.StartsWith("|Failed to complete the calibration", dialogs.Last());
-                Assert.Equal(0, session.TaskImage(0));
+                    // No later task starts and no dialog opens.
+                    Assert.Equal(3, session.TaskImage(1));
+                    Assert.Empty(answerer.Seen);
+                }
                 Assert.False(session.Find<Button>("btnSendCalData").Enabled);
                 Assert.Empty(session.CalOutFiles);
-                // A second press in the same minute opens the same CSV log and fails the same way.
-                Assert.StartsWith("|Failed to complete the calibration", session.RunCalibration(d => DialogResult.OK).Last());
+                // The run has closed its CSV log.
+                File.Open(Directory.GetFiles(session.Folder, "fwd_*.csv").Single(), FileMode.Open, FileAccess.ReadWrite, FileShare.None).Close();
                 session.Click("btnCancel");
             });
         }

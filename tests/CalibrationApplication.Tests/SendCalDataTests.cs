@@ -29,5 +29,34 @@ namespace CalibrationApplication.Tests
                 Assert.Equal(table, File.ReadAllBytes(received));
             });
         }
+
+        [Fact]
+        public void SendCalData_TransferThatFailsIsReportedAsFailed()
+        {
+            Gui.Run(() =>
+            {
+                WizardSession session = Calibrated.Session;
+                // A folder where the instrument keeps the block makes it refuse the transfer.
+                string received = Path.Combine(session.Folder, "InstrumentFlatPowerCal.bin");
+                File.Delete(received);
+                Directory.CreateDirectory(received);
+                try
+                {
+                    string[] dialogs;
+                    using (DialogAnswerer answerer = new DialogAnswerer(d => DialogResult.OK))
+                    {
+                        session.Click("btnSendCalData");
+                        dialogs = answerer.Seen;
+                    }
+
+                    Assert.Equal("|failed", dialogs.Single());
+                    Assert.False(session.CalibrationPage.calDataSendSucess);
+                }
+                finally
+                {
+                    Directory.Delete(received);
+                }
+            });
+        }
     }
 }
