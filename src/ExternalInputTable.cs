@@ -399,13 +399,12 @@ namespace CalibrationApplication
                 while (!sr.EndOfStream)
                 {
                     string tmp = sr.ReadLine();
-                    string tmp2;
                     double res;
                     if (tmp.Trim().Length == 0)
                     {
                         continue;
                     }
-                    if (!double.TryParse(tmp2 = tmp.TrimEnd('\n').Split(',')[0], out res))
+                    if (!double.TryParse(tmp.TrimEnd('\n').Split(',')[0], out res))
                     {
                         MessageBox.Show("Not a number in " + filePath + ": " + tmp);
                         e.Cancel = true;
