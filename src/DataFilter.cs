@@ -44,9 +44,9 @@ namespace CalibrationApplication
                   for (val = 0; val < 6; val++)
                   {
                      myData[0] = val;
-                     // 0xFE is REQUEST_REGISTER_RAM. The write goes through USBWrite with the lock
-                     // taken, before any configuration is sent.
-                     instance.USBWrite(HDevice, 0xFE, val, ref myData, ref NumBytes);
+                     // The write goes through USBWrite with the lock taken, before any
+                     // configuration is sent.
+                     instance.USBWrite(HDevice, (byte)WD_Vesuvius_Request_Mode.REQUEST_REGISTER_RAM, val, ref myData, ref NumBytes);
                   }
 
                   WD_Vesuvius_Device_Info DevInfo = new WD_Vesuvius_Device_Info();
@@ -223,12 +223,12 @@ namespace CalibrationApplication
          if (gainMode < 2)
          {
             WriteOutputLevel(OUTPUT_POWER_HIGH);
-            WriteOutputAttenuation(0, (uint)0, (1023));
+            WriteOutputAttenuation(0, 0, 1023);
          }
          else
          {
             WriteOutputLevel(OUTPUT_POWER_LOW);
-            WriteOutputAttenuation(0, (uint)0, (0));
+            WriteOutputAttenuation(0, 0, 0);
          }
       }
 
@@ -644,8 +644,7 @@ namespace CalibrationApplication
       public unsafe bool UpdateDateTimeStamp()
       {
          VesuviusSerializedCalData.TIME_STAMP_STRUCT TimeStamp;
-         DateTime mydatetime = new DateTime();
-         mydatetime = DateTime.Now;
+         DateTime mydatetime = DateTime.Now;
          TimeStamp.Year = (uint)mydatetime.Year;
          TimeStamp.Month = (uint)mydatetime.Month;
          TimeStamp.Date = (uint)mydatetime.Day;
@@ -928,8 +927,7 @@ namespace CalibrationApplication
       public enum WD_Vesuvius_Request_Mode : int
       {
          /// <summary>
-         /// These values are the request codes passed to the driver. 0xFE also appears as a literal
-         /// in the Instance initialisation.
+         /// These values are the request codes passed to the driver.
          /// </summary>
          REQUEST_REGISTER_RAM = (0xFE),
          REQUEST_ISR_MESSAGE = (0xFD),

@@ -217,7 +217,7 @@ namespace CalibrationApplication
                     }
                 }
 
-                data[0] = (byte)1;
+                data[0] = 1;
                 // Only one byte goes to register 287 when enabling.
                 dataSize = 1;
                 if (!MobiusUSB.WriteUSBData(287, ref data, ref dataSize))
