@@ -55,7 +55,7 @@ namespace CalibrationApplication
         private const int SIZEOF_FREQ_ARRAY = ( sizeof(uint) * MAX_FLATPWRCAL_FREQ_POINTS );
  
         //including padding required by padding1 (after PwrPoints) and Padding2 (end of structure)...
-        private const int SIZEOF_FLATPWRCAL_PARAM_ARRAY = ( SIZEOF_FLATPWRCAL_PARAM_STRUCT * 3);  
+        private const int SIZEOF_FLATPWRCAL_PARAM_ARRAY = ( SIZEOF_FLATPWRCAL_PARAM_STRUCT * (int)PwrLvlType.MAX_PWR_LEVEL_COUNT);  
 
         private const int SIZEOF_TempSensorAndCheckSum = 16; // includes 2 shorts = 2 for padding
         /// <summary>
@@ -233,7 +233,7 @@ namespace CalibrationApplication
                 Int16* powerPtr;
                 // Each block is PwrPoints (1 byte), 3 padding bytes, 40 bytes of TargetPwr, 4000
                 // bytes of Pwr and 4000 bytes of Atten.
-                for (int powerLevel = 0; powerLevel < 3; powerLevel++)
+                for (int powerLevel = 0; powerLevel < (int)PwrLvlType.MAX_PWR_LEVEL_COUNT; powerLevel++)
                 {
                     *ptr = FPCS.PwrCal[powerLevel].PwrPoints;
                     ptr += 1;
@@ -258,9 +258,7 @@ namespace CalibrationApplication
                             powerPtr++;
                         }
                     }
-                    // 4000 equals SIZEOF_PWR_ARRAY, and 4000 below equals SIZEOF_ATTEN_ARRAY. They
-                    // must change together with the constants.
-                    ptr += 4000; // (sizeof(Int16) * (MAX_FLAT_PWR_COUNT * MAX_FLATPWRCAL_FREQ_POINTS));
+                    ptr += SIZEOF_PWR_ARRAY;
 
                     ushortPtr = (ushort*)ptr;
                     for (int pwrCount = 0; pwrCount < MAX_FLAT_PWR_COUNT; pwrCount++)
@@ -271,7 +269,7 @@ namespace CalibrationApplication
                             ushortPtr++;
                         }
                     }
-                    ptr += 4000; // (sizeof(ushort) * (MAX_FLAT_PWR_COUNT * MAX_FLATPWRCAL_FREQ_POINTS));
+                    ptr += SIZEOF_ATTEN_ARRAY;
                 }
 
                 //FWDPowerCal.TemperatureSensor
@@ -321,28 +319,27 @@ namespace CalibrationApplication
         /// Sums the bytes of each 32-bit word in the given buffer.
         /// </summary>
         /// <param name="Bytesize"></param>
-        /// <param name="IntPtr"></param>
+        /// <param name="wordPtr"></param>
         /// <returns></returns>
-		private unsafe int Calc_CheckSum(int Bytesize, int* IntPtr)
+		private unsafe int Calc_CheckSum(int Bytesize, int* wordPtr)
 		{
-			int i, Byte;
+			int i, byteValue;
 			int checksum = 0;
 		
 			// Bytesize is stepped by 4, so a size that is not a multiple of 4 still reads a whole
 			// final word.
 			for (i = 0; i < Bytesize; i+=4)
 			{
-				// (24/6)-1 = 3, so the shift is 24 and takes the top byte of the word. Each word
-				// adds its four bytes, so 0x01020304 adds 1+2+3+4 = 10.
-				Byte = ((*IntPtr) >> (8 *((SIZEOF_TimeStamp_VAR/6)-1))) & 0xff;
-				checksum += Byte;
-				Byte = ((*IntPtr) >> 16) & 0xff;
-				checksum += Byte;
-				Byte = ((*IntPtr) >> 8) & 0xff;
-				checksum += Byte;
-				Byte = ((*IntPtr)) & 0xff;
-				checksum += Byte;
-				IntPtr++;
+				// Each word adds its four bytes, so 0x01020304 adds 1+2+3+4 = 10.
+				byteValue = ((*wordPtr) >> 24) & 0xff;
+				checksum += byteValue;
+				byteValue = ((*wordPtr) >> 16) & 0xff;
+				checksum += byteValue;
+				byteValue = ((*wordPtr) >> 8) & 0xff;
+				checksum += byteValue;
+				byteValue = ((*wordPtr)) & 0xff;
+				checksum += byteValue;
+				wordPtr++;
 			}
 
 			return checksum;
