@@ -96,7 +96,7 @@ namespace CalibrationApplication
         /// <summary>
         /// File path for calibration values.
         /// </summary>
-        string sFilePath = Environment.GetEnvironmentVariable("ALLUSERSPROFILE") + "\\Application Data\\National Instruments\\NI-VNA\\Cal.out"; 
+        string sFilePath = Environment.GetEnvironmentVariable("ALLUSERSPROFILE") + NI_DIRECTORY + "Cal.out"; 
 
         /// <summary>
         /// Constant strings to FlatPwrCaFile
