@@ -398,15 +398,15 @@ namespace CalibrationApplication
             {
                 while (!sr.EndOfStream)
                 {
-                    string tmp = sr.ReadLine();
+                    string line = sr.ReadLine();
                     double res;
-                    if (tmp.Trim().Length == 0)
+                    if (line.Trim().Length == 0)
                     {
                         continue;
                     }
-                    if (!double.TryParse(tmp.TrimEnd('\n').Split(',')[0], out res))
+                    if (!double.TryParse(line.Split(',')[0], out res))
                     {
-                        MessageBox.Show("Not a number in " + filePath + ": " + tmp);
+                        MessageBox.Show("Not a number in " + filePath + ": " + line);
                         e.Cancel = true;
                         return;
                     }
