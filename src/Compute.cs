@@ -214,8 +214,6 @@ namespace CalibrationApplication
             // Loads the VT DAC tables before any of the Compute* methods interpolates from them.
             InitVTDACs();
 
-            NumFreqListPoints = 0;
-
             NumFreqListPoints = (int)NumberOfPoints;
             // sizeof(ComputedSettingsStruct) is 120 bytes, so 201 points need 24,120 bytes.
             NumDataBufferBytes = NumFreqListPoints * sizeof(ComputedSettingsStruct);
@@ -714,7 +712,7 @@ namespace CalibrationApplication
             }
             else //(dDiff < 3e9)
             {
-                *D3 = 2 * 1;
+                *D3 = 2;
             }
 
             *dFOSC3 = (double)(*D3) / 2 * ( dFI - FOSA);
@@ -914,16 +912,15 @@ namespace CalibrationApplication
                     }
                 }
 
-                ComputedSettingsStruct* pcData = TempList;
-                byte* junk = (byte*)pcData;
+                byte* pListByte = (byte*)TempList;
 
                 i = 0;	
                 // Copies the pinned array byte for byte, in the in-memory layout of
                 // ComputedSettingsStruct, at 120 bytes per point.
                 for ( ; i < NumDataBufferBytes; i++)
                 {
-                    DataBuffer[i] = *junk;
-                    junk++;
+                    DataBuffer[i] = *pListByte;
+                    pListByte++;
                 }
             }
         }//ComputeFrequencyList
