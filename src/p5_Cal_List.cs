@@ -27,12 +27,11 @@ namespace CalibrationApplication
         /// </summary>
         private const Int32 VSV_TOTAL_PWRPTS = 55;
         /// <summary>
-        /// Used both as the MHz-to-table multiplier (100000) and, through MHZ, as a divisor from
-        /// MHz to GHz. KHZ is not used in the shown methods.
+        /// Frequency scales: the table, the log and the instrument take frequencies in steps of
+        /// 10 Hz, TEN_HZ_PER_MHZ to a megahertz; the sensor takes gigahertz.
         /// </summary>
-        private const UInt32 GHZ = 100000;
-        private const UInt32 MHZ = 1000;
-        private const UInt32 KHZ = 1;
+        private const UInt32 TEN_HZ_PER_MHZ = 100000;
+        private const UInt32 MHZ_PER_GHZ = 1000;
         private const UInt32 OUTPUT_POWER_HIGH = 1;
         private const UInt32 OUTPUT_POWER_LOW  = 2;
         private const UInt32 OUTPUT_POWER_MEDIUM = 3;
@@ -722,8 +721,8 @@ namespace CalibrationApplication
                         for (index = 0; index < VSV_numFreqPoints; index++)
                         {
                             currentFrequency = (Double)VSV_Frequencies[index];
-                            // MHz times 100000. Example: 10 MHz is stored as 1,000,000.
-                            FPC.FwdFlatPowerCal.Freq[index] = (System.UInt32)(currentFrequency * 100000); // Hz as 1/10 
+                            // Example: 10 MHz is stored as 1,000,000.
+                            FPC.FwdFlatPowerCal.Freq[index] = (UInt32)(currentFrequency * TEN_HZ_PER_MHZ); // Hz as 1/10 
                             
                             
                             minorPwrText =  "(" + str + " range) " + 
@@ -756,7 +755,7 @@ namespace CalibrationApplication
                                 }
                                 // Outside the sensor's rated band, the nearest band edge is used
                                 // instead of the actual frequency, after the operator accepts.
-                                psDriver.USBPS_SetFrequency(psDriver.USBPS_MinFrequency_MHz / MHZ);
+                                psDriver.USBPS_SetFrequency(psDriver.USBPS_MinFrequency_MHz / MHZ_PER_GHZ);
                                 
 
                                 bCancel = false;
@@ -777,21 +776,21 @@ namespace CalibrationApplication
                                 {
                                     throw new OperationCanceledException("Cancel called from Power Sensor High Frequency Limit Check.");
                                 }
-                                psDriver.USBPS_SetFrequency(psDriver.USBPS_MaxFrequency_MHz / MHZ);
+                                psDriver.USBPS_SetFrequency(psDriver.USBPS_MaxFrequency_MHz / MHZ_PER_GHZ);
 
                                
                                 bCancel = false;
                            }
                             else
                             {
-                                // Dividing by MHZ (1000) turns MHz into the GHz the sensor driver
-                                // takes. Example: 1500 MHz becomes 1.5.
-                                psDriver.USBPS_SetFrequency(currentFrequency / MHZ);   // in GHz
+                                // Dividing by MHZ_PER_GHZ turns MHz into the GHz the sensor
+                                // driver takes. Example: 1500 MHz becomes 1.5.
+                                psDriver.USBPS_SetFrequency(currentFrequency / MHZ_PER_GHZ);   // in GHz
                             }
 
                             // The 0.1 keeps values like 46.87499 * 100000 from landing just under
                             // an integer before conversion.
-                            if (MobiusUSB.WriteConfiguration((UInt32)(Convert.ToUInt32(currentFrequency * GHZ + 0.1)), 0, 0, 0, 0, true, false))
+                            if (MobiusUSB.WriteConfiguration(Convert.ToUInt32(currentFrequency * TEN_HZ_PER_MHZ + 0.1), 0, 0, 0, 0, true, false))
                             {
                                 LogForm.LogStatement("Setting Freq to " + currentFrequency.ToString() + "  GHz");
                             }
@@ -1103,7 +1102,7 @@ namespace CalibrationApplication
                             StreamWriter sw1 = sw;
                             // Column order matches WriteFileHeader. Power and frequency are
                             // repeated in scaled integer form.
-                            sw1.WriteLine(str + "," + oldpowerTgt.ToString() + "," + currentPower.ToString() + "," + currentFrequency.ToString() + "," + fwdAtten.ToString() + "," + ((Int32)(currentPower * 100)).ToString() + "," + ((Int32)(currentFrequency * GHZ)).ToString());
+                            sw1.WriteLine(str + "," + oldpowerTgt.ToString() + "," + currentPower.ToString() + "," + currentFrequency.ToString() + "," + fwdAtten.ToString() + "," + ((Int32)(currentPower * 100)).ToString() + "," + ((Int32)(currentFrequency * TEN_HZ_PER_MHZ)).ToString());
 
                             // The table is laid out row by row: entry = frequency index +
                             // power-point index * 100. Each power row therefore holds at most 100
@@ -1148,7 +1147,7 @@ namespace CalibrationApplication
                                     for (Int32 revtempFreqCounter = 0; revtempFreqCounter < VSV_numFreqPoints; revtempFreqCounter++)
                                     {
                                         currentFrequency = (Double)VSV_Frequencies[revtempFreqCounter];
-                                        FPC.FwdFlatPowerCal.Freq[revtempFreqCounter] = (UInt32)(currentFrequency * GHZ); // in Hz 1/10
+                                        FPC.FwdFlatPowerCal.Freq[revtempFreqCounter] = (UInt32)(currentFrequency * TEN_HZ_PER_MHZ); // in Hz 1/10
 
                                         oldpowerTgt = (Double)(VSV_Powers[revTempPwrCounter]);
                                         FPC.FwdFlatPowerCal.PwrCal[OUTPUT_POWER_LEVEL - 1].TargetPwr[revTempPwrCounter] = (Int16)(VSV_Powers[revTempPwrCounter] * 100);
@@ -1158,7 +1157,7 @@ namespace CalibrationApplication
                                         StreamWriter sw2 = sw;
                                         // Fill rows log the last measured power and attenuator,
                                         // not the estimated ones.
-                                        sw2.WriteLine(str + "," + oldpowerTgt.ToString() + "," + currentPower.ToString() + "," + currentFrequency.ToString() + "," + fwdAtten.ToString() + "," + ((Int32)(currentPower * 100)).ToString() + "," + ((Int32)(currentFrequency * GHZ)).ToString());
+                                        sw2.WriteLine(str + "," + oldpowerTgt.ToString() + "," + currentPower.ToString() + "," + currentFrequency.ToString() + "," + fwdAtten.ToString() + "," + ((Int32)(currentPower * 100)).ToString() + "," + ((Int32)(currentFrequency * TEN_HZ_PER_MHZ)).ToString());
 
                                         rev_estiPower = FPC.FwdFlatPowerCal.PwrCal[OUTPUT_POWER_LEVEL - 1].Pwr[revtempFreqCounter + (calLevelIndx) * 100];
                                         rev_calAttenuator = FPC.FwdFlatPowerCal.PwrCal[OUTPUT_POWER_LEVEL - 1].Atten[revtempFreqCounter + (calLevelIndx) * 100];
@@ -1278,7 +1277,7 @@ namespace CalibrationApplication
                                     for (revtempFreqCounter = 0; revtempFreqCounter < VSV_numFreqPoints; revtempFreqCounter++)
                                     {
                                         currentFrequency = (Double)VSV_Frequencies[revtempFreqCounter];
-                                        FPC.FwdFlatPowerCal.Freq[revtempFreqCounter] = (UInt32)(currentFrequency * GHZ); // in Hz 1/10
+                                        FPC.FwdFlatPowerCal.Freq[revtempFreqCounter] = (UInt32)(currentFrequency * TEN_HZ_PER_MHZ); // in Hz 1/10
 
                                         oldpowerTgt = VSV_Powers[revTempPwrCounter];
                                         FPC.FwdFlatPowerCal.PwrCal[OUTPUT_POWER_LEVEL - 1].TargetPwr[revTempPwrCounter] = (Int16)(VSV_Powers[revTempPwrCounter] * 100);
@@ -1286,7 +1285,7 @@ namespace CalibrationApplication
                                         tempRevPwrDiff = oldpowerTgt;
                  
                                         StreamWriter sw2 = sw;
-                                        sw2.WriteLine(str + "," + oldpowerTgt.ToString() + "," + currentPower.ToString() + "," + currentFrequency.ToString() + "," + fwdAtten.ToString() + "," + ((Int32)(currentPower * 100)).ToString() + "," + ((Int32)(currentFrequency * GHZ)).ToString());
+                                        sw2.WriteLine(str + "," + oldpowerTgt.ToString() + "," + currentPower.ToString() + "," + currentFrequency.ToString() + "," + fwdAtten.ToString() + "," + ((Int32)(currentPower * 100)).ToString() + "," + ((Int32)(currentFrequency * TEN_HZ_PER_MHZ)).ToString());
 
                                         rev_estiPower = FPC.FwdFlatPowerCal.PwrCal[OUTPUT_POWER_LEVEL - 1].Pwr[revtempFreqCounter + (calLevelIndx) * 100];
                                         rev_calAttenuator = FPC.FwdFlatPowerCal.PwrCal[OUTPUT_POWER_LEVEL - 1].Atten[revtempFreqCounter + (calLevelIndx) * 100];
