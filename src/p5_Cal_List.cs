@@ -164,6 +164,10 @@ namespace CalibrationApplication
         /// </summary>
         private const UInt16 MAX_ATT = 315;
         private const UInt16 MIN_ATT = 0;
+        /// <summary>
+        /// Attenuator counts per dB of output power.
+        /// </summary>
+        private const Double ATTEN_COUNTS_PER_DB = 10.0;
         public Byte[] fpcDataFwd = new Byte[1398];
         public Byte[] fpcDataRev = new Byte[1398];
 
@@ -964,22 +968,21 @@ namespace CalibrationApplication
                                 if (!withinRange)
                                 {
                                     eventualAtten = fwdAtten;
-                                    // Proportional step that assumes 10 attenuator counts per dB.
-                                    // VSV_HP_STOPPWR is 10.0, so it serves as the counts-per-dB
-                                    // factor here. Example: measured -3.6 dBm, target -4.0,
-                                    // attenuator 250 gives 0.4 * 10 + 250 = 254.
-                                    calPwrAdj = ((Double)(currentPower - oldpowerTgt) * VSV_HP_STOPPWR) + (Double)fwdAtten;
+                                    // Proportional step of ATTEN_COUNTS_PER_DB counts per dB.
+                                    // Example: measured -3.6 dBm, target -4.0, attenuator 250
+                                    // gives 0.4 * 10 + 250 = 254.
+                                    calPwrAdj = ((Double)(currentPower - oldpowerTgt) * ATTEN_COUNTS_PER_DB) + (Double)fwdAtten;
                                     // Rounds the new attenuator value half-up, since the Int16
                                     // cast truncates. If the dropped fraction is over 0.5, one
                                     // count is added. Example: 253.7 truncates to 253, the
                                     // leftover 0.7 exceeds 0.5, so the result is 254.
-                                    if ((double)calPwrAdj - (Int16) (((Double)(currentPower - oldpowerTgt) * VSV_HP_STOPPWR) + fwdAtten)>0.5)
+                                    if ((double)calPwrAdj - (Int16) (((Double)(currentPower - oldpowerTgt) * ATTEN_COUNTS_PER_DB) + fwdAtten)>0.5)
                                     {
-                                        fwdAtten = (Int16)(((Double)(currentPower - oldpowerTgt) * VSV_HP_STOPPWR) + ((Double)fwdAtten+1));
+                                        fwdAtten = (Int16)(((Double)(currentPower - oldpowerTgt) * ATTEN_COUNTS_PER_DB) + ((Double)fwdAtten+1));
                                     }
                                     else
                                     {
-                                        fwdAtten = (Int16)(((Double)(currentPower - oldpowerTgt) * VSV_HP_STOPPWR) + (Double)fwdAtten);   
+                                        fwdAtten = (Int16)(((Double)(currentPower - oldpowerTgt) * ATTEN_COUNTS_PER_DB) + (Double)fwdAtten);   
                                     }
 
                                     // Snaps the attenuator to a multiple of 5, rounding remainders
@@ -1172,7 +1175,7 @@ namespace CalibrationApplication
                                             // -4.0 gives 315 - (-400 + 380) / 10 = 317. This
                                             // clamps to 315 and keeps the stored power of -3.80
                                             // dBm.
-                                            fwdAtten = (Int16)(rev_calAttenuator - (100.0 * oldpowerTgt - rev_estiPower) / VSV_HP_STOPPWR);
+                                            fwdAtten = (Int16)(rev_calAttenuator - (100.0 * oldpowerTgt - rev_estiPower) / (100.0 / ATTEN_COUNTS_PER_DB));
 
                                             if (fwdAtten >= MAX_ATT)
                                             {
@@ -1216,7 +1219,7 @@ namespace CalibrationApplication
                                             // Extrapolates from the measured row. Example:
                                             // attenuator 200 with stored power -400 and target
                                             // -6.0 gives 200 - (-6 - -4) * 10 = 220.
-                                            fwdAtten = (Int16)(rev_calAttenuator - ((Double)oldpowerTgt - rev_estiPower / 100.0) * VSV_HP_STOPPWR);
+                                            fwdAtten = (Int16)(rev_calAttenuator - ((Double)oldpowerTgt - rev_estiPower / 100.0) * ATTEN_COUNTS_PER_DB);
                        
                                             if (fwdAtten > MAX_ATT)
                                             {
@@ -1225,12 +1228,12 @@ namespace CalibrationApplication
                                                 // target. Example: target -14.0 with computed
                                                 // attenuator 335 gives (-140 + 20) / 10, so -12.0
                                                 // dBm is stored with attenuator 315.
-                                                tempRevPwrDiff = (((Double)oldpowerTgt) * VSV_HP_STOPPWR + (fwdAtten - MAX_ATT)) / VSV_HP_STOPPWR;
+                                                tempRevPwrDiff = (((Double)oldpowerTgt) * ATTEN_COUNTS_PER_DB + (fwdAtten - MAX_ATT)) / ATTEN_COUNTS_PER_DB;
                                                 fwdAtten = (Int16)MAX_ATT;
                                             }
                                             else if (fwdAtten < MIN_ATT)
                                             {
-                                                tempRevPwrDiff = (((Double)oldpowerTgt) * VSV_HP_STOPPWR + fwdAtten) / VSV_HP_STOPPWR;
+                                                tempRevPwrDiff = (((Double)oldpowerTgt) * ATTEN_COUNTS_PER_DB + fwdAtten) / ATTEN_COUNTS_PER_DB;
                                                 fwdAtten = (Int16)MIN_ATT;
                                             }
                                             else
@@ -1293,7 +1296,7 @@ namespace CalibrationApplication
                                         //proceed to do a linear interpolation for the rest of the content
                                         if (rev_calAttenuator >= MAX_ATT)
                                         {
-                                            fwdAtten = (Int16)(rev_calAttenuator - (100.0 * oldpowerTgt - rev_estiPower) / VSV_HP_STOPPWR);
+                                            fwdAtten = (Int16)(rev_calAttenuator - (100.0 * oldpowerTgt - rev_estiPower) / (100.0 / ATTEN_COUNTS_PER_DB));
 
                                             if (fwdAtten >= MAX_ATT)
                                             {
@@ -1334,15 +1337,15 @@ namespace CalibrationApplication
                                         }
                                         else
                                         {
-                                            fwdAtten = (Int16)(rev_calAttenuator - ((Double)oldpowerTgt - rev_estiPower / 100) * VSV_HP_STOPPWR);
+                                            fwdAtten = (Int16)(rev_calAttenuator - ((Double)oldpowerTgt - rev_estiPower / 100) * ATTEN_COUNTS_PER_DB);
                                             if (fwdAtten > MAX_ATT)
                                             {
-                                                tempRevPwrDiff = (((Double)oldpowerTgt) * VSV_HP_STOPPWR + (fwdAtten - MAX_ATT)) / VSV_HP_STOPPWR + calPwrPtAdjust;
+                                                tempRevPwrDiff = (((Double)oldpowerTgt) * ATTEN_COUNTS_PER_DB + (fwdAtten - MAX_ATT)) / ATTEN_COUNTS_PER_DB + calPwrPtAdjust;
                                                 fwdAtten = (Int16)MAX_ATT;
                                             }
                                             else if (fwdAtten < MIN_ATT)
                                             {
-                                                tempRevPwrDiff = (((Double)oldpowerTgt) * VSV_HP_STOPPWR + fwdAtten) / VSV_HP_STOPPWR + calPwrPtAdjust;
+                                                tempRevPwrDiff = (((Double)oldpowerTgt) * ATTEN_COUNTS_PER_DB + fwdAtten) / ATTEN_COUNTS_PER_DB + calPwrPtAdjust;
                                                 fwdAtten = (Int16)MIN_ATT;
                                             }
                                             else
