@@ -22,10 +22,7 @@ namespace CalibrationApplication
         private const Double VSV_MP_STRTPWR = -32.0;
         private const Double VSV_MP_STOPPWR = -6.0;
         private const Int32 VSV_MP_PWRPTS = 20;
-        /// <summary>
-        /// Sum of the three level point counts: 20 + 15 + 20.
-        /// </summary>
-        private const Int32 VSV_TOTAL_PWRPTS = 55;
+        private const Int32 VSV_TOTAL_PWRPTS = VSV_HP_PWRPTS + VSV_LP_PWRPTS + VSV_MP_PWRPTS;
         /// <summary>
         /// Frequency scales: the table, the log and the instrument take frequencies in steps of
         /// 10 Hz, TEN_HZ_PER_MHZ to a megahertz; the sensor takes gigahertz.
@@ -1108,11 +1105,11 @@ namespace CalibrationApplication
                             sw1.WriteLine(str + "," + oldpowerTgt.ToString() + "," + currentPower.ToString() + "," + currentFrequency.ToString() + "," + fwdAtten.ToString() + "," + ((Int32)(currentPower * 100)).ToString() + "," + ((Int32)(currentFrequency * TEN_HZ_PER_MHZ)).ToString());
 
                             // The table is laid out row by row: entry = frequency index +
-                            // power-point index * 100. Each power row therefore holds at most 100
-                            // frequencies, and VSV_numFreqPoints must stay within that or rows
-                            // overlap.
-                            FPC.FwdFlatPowerCal.PwrCal[OUTPUT_POWER_LEVEL - 1].Pwr[(index) + (tempPwrCounter * 100)] = (Int16)(tempRevPwrDiff * 100);
-                            FPC.FwdFlatPowerCal.PwrCal[OUTPUT_POWER_LEVEL - 1].Atten[(index) + (tempPwrCounter * 100)] = (UInt16)fwdAtten;
+                            // power-point index * MAX_FLATPWRCAL_FREQ_POINTS. Each power row
+                            // therefore holds at most that many frequencies, and
+                            // VSV_numFreqPoints must stay within that or rows overlap.
+                            FPC.FwdFlatPowerCal.PwrCal[OUTPUT_POWER_LEVEL - 1].Pwr[index + tempPwrCounter * FlatPwrCalData.MAX_FLATPWRCAL_FREQ_POINTS] = (Int16)(tempRevPwrDiff * 100);
+                            FPC.FwdFlatPowerCal.PwrCal[OUTPUT_POWER_LEVEL - 1].Atten[index + tempPwrCounter * FlatPwrCalData.MAX_FLATPWRCAL_FREQ_POINTS] = (UInt16)fwdAtten;
                         
                             // Progress is 20000 spread over frequencies times 55 power points. The
                             // integer division happens first, so the share per point is truncated.
@@ -1162,8 +1159,8 @@ namespace CalibrationApplication
                                         // not the estimated ones.
                                         sw2.WriteLine(str + "," + oldpowerTgt.ToString() + "," + currentPower.ToString() + "," + currentFrequency.ToString() + "," + fwdAtten.ToString() + "," + ((Int32)(currentPower * 100)).ToString() + "," + ((Int32)(currentFrequency * TEN_HZ_PER_MHZ)).ToString());
 
-                                        rev_estiPower = FPC.FwdFlatPowerCal.PwrCal[OUTPUT_POWER_LEVEL - 1].Pwr[revtempFreqCounter + (calLevelIndx) * 100];
-                                        rev_calAttenuator = FPC.FwdFlatPowerCal.PwrCal[OUTPUT_POWER_LEVEL - 1].Atten[revtempFreqCounter + (calLevelIndx) * 100];
+                                        rev_estiPower = FPC.FwdFlatPowerCal.PwrCal[OUTPUT_POWER_LEVEL - 1].Pwr[revtempFreqCounter + calLevelIndx * FlatPwrCalData.MAX_FLATPWRCAL_FREQ_POINTS];
+                                        rev_calAttenuator = FPC.FwdFlatPowerCal.PwrCal[OUTPUT_POWER_LEVEL - 1].Atten[revtempFreqCounter + calLevelIndx * FlatPwrCalData.MAX_FLATPWRCAL_FREQ_POINTS];
 
                                         //proceed to do a linear interpolation for the rest of the content
                                         if (rev_calAttenuator >= MAX_ATT)
@@ -1242,8 +1239,8 @@ namespace CalibrationApplication
                                             }
                                         }
                 
-                                        FPC.FwdFlatPowerCal.PwrCal[OUTPUT_POWER_LEVEL - 1].Pwr[revtempFreqCounter + revTempPwrCounter * 100] = (Int16)(tempRevPwrDiff * 100);
-                                        FPC.FwdFlatPowerCal.PwrCal[OUTPUT_POWER_LEVEL - 1].Atten[revtempFreqCounter + revTempPwrCounter * 100] = (UInt16)fwdAtten;
+                                        FPC.FwdFlatPowerCal.PwrCal[OUTPUT_POWER_LEVEL - 1].Pwr[revtempFreqCounter + revTempPwrCounter * FlatPwrCalData.MAX_FLATPWRCAL_FREQ_POINTS] = (Int16)(tempRevPwrDiff * 100);
+                                        FPC.FwdFlatPowerCal.PwrCal[OUTPUT_POWER_LEVEL - 1].Atten[revtempFreqCounter + revTempPwrCounter * FlatPwrCalData.MAX_FLATPWRCAL_FREQ_POINTS] = (UInt16)fwdAtten;
 
                                         percentComplete = progressBar1.Maximum / (VSV_numFreqPoints * VSV_TOTAL_PWRPTS) * (VSV_numFreqPoints * revTempPwrCounter + revtempFreqCounter + 1);
                                         UpdateProgressPanelControlsHandler(PANEL_UPDATES.UPDATE_PBAR, true, percentComplete + calcProgressBValue, "", "");
@@ -1290,8 +1287,8 @@ namespace CalibrationApplication
                                         StreamWriter sw2 = sw;
                                         sw2.WriteLine(str + "," + oldpowerTgt.ToString() + "," + currentPower.ToString() + "," + currentFrequency.ToString() + "," + fwdAtten.ToString() + "," + ((Int32)(currentPower * 100)).ToString() + "," + ((Int32)(currentFrequency * TEN_HZ_PER_MHZ)).ToString());
 
-                                        rev_estiPower = FPC.FwdFlatPowerCal.PwrCal[OUTPUT_POWER_LEVEL - 1].Pwr[revtempFreqCounter + (calLevelIndx) * 100];
-                                        rev_calAttenuator = FPC.FwdFlatPowerCal.PwrCal[OUTPUT_POWER_LEVEL - 1].Atten[revtempFreqCounter + (calLevelIndx) * 100];
+                                        rev_estiPower = FPC.FwdFlatPowerCal.PwrCal[OUTPUT_POWER_LEVEL - 1].Pwr[revtempFreqCounter + calLevelIndx * FlatPwrCalData.MAX_FLATPWRCAL_FREQ_POINTS];
+                                        rev_calAttenuator = FPC.FwdFlatPowerCal.PwrCal[OUTPUT_POWER_LEVEL - 1].Atten[revtempFreqCounter + calLevelIndx * FlatPwrCalData.MAX_FLATPWRCAL_FREQ_POINTS];
 
                                         //proceed to do a linear interpolation for the rest of the content
                                         if (rev_calAttenuator >= MAX_ATT)
@@ -1355,8 +1352,8 @@ namespace CalibrationApplication
                                             }
                                         }
                 
-                                        FPC.FwdFlatPowerCal.PwrCal[OUTPUT_POWER_LEVEL - 1].Pwr[revtempFreqCounter + revTempPwrCounter * 100] = (Int16)(tempRevPwrDiff * 100);
-                                        FPC.FwdFlatPowerCal.PwrCal[OUTPUT_POWER_LEVEL - 1].Atten[revtempFreqCounter + revTempPwrCounter * 100] = (UInt16)fwdAtten;
+                                        FPC.FwdFlatPowerCal.PwrCal[OUTPUT_POWER_LEVEL - 1].Pwr[revtempFreqCounter + revTempPwrCounter * FlatPwrCalData.MAX_FLATPWRCAL_FREQ_POINTS] = (Int16)(tempRevPwrDiff * 100);
+                                        FPC.FwdFlatPowerCal.PwrCal[OUTPUT_POWER_LEVEL - 1].Atten[revtempFreqCounter + revTempPwrCounter * FlatPwrCalData.MAX_FLATPWRCAL_FREQ_POINTS] = (UInt16)fwdAtten;
 
                                         percentComplete = progressBar1.Maximum / (VSV_numFreqPoints * VSV_TOTAL_PWRPTS) * (VSV_numFreqPoints * revTempPwrCounter + revtempFreqCounter + 1);
                                         UpdateProgressPanelControlsHandler(PANEL_UPDATES.UPDATE_PBAR, true, percentComplete + calcProgressBValue, "", "");
