@@ -721,7 +721,7 @@ namespace CalibrationApplication
 
                         for (index = 0; index < VSV_numFreqPoints; index++)
                         {
-                            currentFrequency = (Double)VSV_Frequencies[index];
+                            currentFrequency = VSV_Frequencies[index];
                             // Example: 10 MHz is stored as 1,000,000.
                             FPC.FwdFlatPowerCal.Freq[index] = (UInt32)(currentFrequency * TEN_HZ_PER_MHZ); // Hz as 1/10 
                             
@@ -968,18 +968,18 @@ namespace CalibrationApplication
                                     // Proportional step of ATTEN_COUNTS_PER_DB counts per dB.
                                     // Example: measured -3.6 dBm, target -4.0, attenuator 250
                                     // gives 0.4 * 10 + 250 = 254.
-                                    calPwrAdj = ((Double)(currentPower - oldpowerTgt) * ATTEN_COUNTS_PER_DB) + (Double)fwdAtten;
+                                    calPwrAdj = ((currentPower - oldpowerTgt) * ATTEN_COUNTS_PER_DB) + fwdAtten;
                                     // Rounds the new attenuator value half-up, since the Int16
                                     // cast truncates. If the dropped fraction is over 0.5, one
                                     // count is added. Example: 253.7 truncates to 253, the
                                     // leftover 0.7 exceeds 0.5, so the result is 254.
-                                    if ((double)calPwrAdj - (Int16) (((Double)(currentPower - oldpowerTgt) * ATTEN_COUNTS_PER_DB) + fwdAtten)>0.5)
+                                    if (calPwrAdj - (Int16)(((currentPower - oldpowerTgt) * ATTEN_COUNTS_PER_DB) + fwdAtten) > 0.5)
                                     {
-                                        fwdAtten = (Int16)(((Double)(currentPower - oldpowerTgt) * ATTEN_COUNTS_PER_DB) + ((Double)fwdAtten+1));
+                                        fwdAtten = (Int16)(((currentPower - oldpowerTgt) * ATTEN_COUNTS_PER_DB) + ((Double)fwdAtten+1));
                                     }
                                     else
                                     {
-                                        fwdAtten = (Int16)(((Double)(currentPower - oldpowerTgt) * ATTEN_COUNTS_PER_DB) + (Double)fwdAtten);   
+                                        fwdAtten = (Int16)(((currentPower - oldpowerTgt) * ATTEN_COUNTS_PER_DB) + fwdAtten);   
                                     }
 
                                     // Snaps the attenuator to a multiple of 5, rounding remainders
@@ -1099,10 +1099,9 @@ namespace CalibrationApplication
 
                             }
 
-                            StreamWriter sw1 = sw;
                             // Column order matches WriteFileHeader. Power and frequency are
                             // repeated in scaled integer form.
-                            sw1.WriteLine(str + "," + oldpowerTgt.ToString() + "," + currentPower.ToString() + "," + currentFrequency.ToString() + "," + fwdAtten.ToString() + "," + ((Int32)(currentPower * 100)).ToString() + "," + ((Int32)(currentFrequency * TEN_HZ_PER_MHZ)).ToString());
+                            sw.WriteLine(str + "," + oldpowerTgt.ToString() + "," + currentPower.ToString() + "," + currentFrequency.ToString() + "," + fwdAtten.ToString() + "," + ((Int32)(currentPower * 100)).ToString() + "," + ((Int32)(currentFrequency * TEN_HZ_PER_MHZ)).ToString());
 
                             // The table is laid out row by row: entry = frequency index +
                             // power-point index * MAX_FLATPWRCAL_FREQ_POINTS. Each power row
@@ -1146,18 +1145,17 @@ namespace CalibrationApplication
                                 {
                                     for (Int32 revtempFreqCounter = 0; revtempFreqCounter < VSV_numFreqPoints; revtempFreqCounter++)
                                     {
-                                        currentFrequency = (Double)VSV_Frequencies[revtempFreqCounter];
+                                        currentFrequency = VSV_Frequencies[revtempFreqCounter];
                                         FPC.FwdFlatPowerCal.Freq[revtempFreqCounter] = (UInt32)(currentFrequency * TEN_HZ_PER_MHZ); // in Hz 1/10
 
-                                        oldpowerTgt = (Double)(VSV_Powers[revTempPwrCounter]);
+                                        oldpowerTgt = VSV_Powers[revTempPwrCounter];
                                         FPC.FwdFlatPowerCal.PwrCal[OUTPUT_POWER_LEVEL - 1].TargetPwr[revTempPwrCounter] = (Int16)(VSV_Powers[revTempPwrCounter] * 100);
 
                                         tempRevPwrDiff = oldpowerTgt;
                  
-                                        StreamWriter sw2 = sw;
                                         // Fill rows log the last measured power and attenuator,
                                         // not the estimated ones.
-                                        sw2.WriteLine(str + "," + oldpowerTgt.ToString() + "," + currentPower.ToString() + "," + currentFrequency.ToString() + "," + fwdAtten.ToString() + "," + ((Int32)(currentPower * 100)).ToString() + "," + ((Int32)(currentFrequency * TEN_HZ_PER_MHZ)).ToString());
+                                        sw.WriteLine(str + "," + oldpowerTgt.ToString() + "," + currentPower.ToString() + "," + currentFrequency.ToString() + "," + fwdAtten.ToString() + "," + ((Int32)(currentPower * 100)).ToString() + "," + ((Int32)(currentFrequency * TEN_HZ_PER_MHZ)).ToString());
 
                                         rev_estiPower = FPC.FwdFlatPowerCal.PwrCal[OUTPUT_POWER_LEVEL - 1].Pwr[revtempFreqCounter + calLevelIndx * FlatPwrCalData.MAX_FLATPWRCAL_FREQ_POINTS];
                                         rev_calAttenuator = FPC.FwdFlatPowerCal.PwrCal[OUTPUT_POWER_LEVEL - 1].Atten[revtempFreqCounter + calLevelIndx * FlatPwrCalData.MAX_FLATPWRCAL_FREQ_POINTS];
@@ -1216,7 +1214,7 @@ namespace CalibrationApplication
                                             // Extrapolates from the measured row. Example:
                                             // attenuator 200 with stored power -400 and target
                                             // -6.0 gives 200 - (-6 - -4) * 10 = 220.
-                                            fwdAtten = (Int16)(rev_calAttenuator - ((Double)oldpowerTgt - rev_estiPower / 100.0) * ATTEN_COUNTS_PER_DB);
+                                            fwdAtten = (Int16)(rev_calAttenuator - (oldpowerTgt - rev_estiPower / 100.0) * ATTEN_COUNTS_PER_DB);
                        
                                             if (fwdAtten > MAX_ATT)
                                             {
@@ -1225,12 +1223,12 @@ namespace CalibrationApplication
                                                 // target. Example: target -14.0 with computed
                                                 // attenuator 335 gives (-140 + 20) / 10, so -12.0
                                                 // dBm is stored with attenuator 315.
-                                                tempRevPwrDiff = (((Double)oldpowerTgt) * ATTEN_COUNTS_PER_DB + (fwdAtten - MAX_ATT)) / ATTEN_COUNTS_PER_DB;
+                                                tempRevPwrDiff = (oldpowerTgt * ATTEN_COUNTS_PER_DB + (fwdAtten - MAX_ATT)) / ATTEN_COUNTS_PER_DB;
                                                 fwdAtten = (Int16)MAX_ATT;
                                             }
                                             else if (fwdAtten < MIN_ATT)
                                             {
-                                                tempRevPwrDiff = (((Double)oldpowerTgt) * ATTEN_COUNTS_PER_DB + fwdAtten) / ATTEN_COUNTS_PER_DB;
+                                                tempRevPwrDiff = (oldpowerTgt * ATTEN_COUNTS_PER_DB + fwdAtten) / ATTEN_COUNTS_PER_DB;
                                                 fwdAtten = (Int16)MIN_ATT;
                                             }
                                             else
@@ -1276,7 +1274,7 @@ namespace CalibrationApplication
 
                                     for (revtempFreqCounter = 0; revtempFreqCounter < VSV_numFreqPoints; revtempFreqCounter++)
                                     {
-                                        currentFrequency = (Double)VSV_Frequencies[revtempFreqCounter];
+                                        currentFrequency = VSV_Frequencies[revtempFreqCounter];
                                         FPC.FwdFlatPowerCal.Freq[revtempFreqCounter] = (UInt32)(currentFrequency * TEN_HZ_PER_MHZ); // in Hz 1/10
 
                                         oldpowerTgt = VSV_Powers[revTempPwrCounter];
@@ -1284,8 +1282,7 @@ namespace CalibrationApplication
 
                                         tempRevPwrDiff = oldpowerTgt;
                  
-                                        StreamWriter sw2 = sw;
-                                        sw2.WriteLine(str + "," + oldpowerTgt.ToString() + "," + currentPower.ToString() + "," + currentFrequency.ToString() + "," + fwdAtten.ToString() + "," + ((Int32)(currentPower * 100)).ToString() + "," + ((Int32)(currentFrequency * TEN_HZ_PER_MHZ)).ToString());
+                                        sw.WriteLine(str + "," + oldpowerTgt.ToString() + "," + currentPower.ToString() + "," + currentFrequency.ToString() + "," + fwdAtten.ToString() + "," + ((Int32)(currentPower * 100)).ToString() + "," + ((Int32)(currentFrequency * TEN_HZ_PER_MHZ)).ToString());
 
                                         rev_estiPower = FPC.FwdFlatPowerCal.PwrCal[OUTPUT_POWER_LEVEL - 1].Pwr[revtempFreqCounter + calLevelIndx * FlatPwrCalData.MAX_FLATPWRCAL_FREQ_POINTS];
                                         rev_calAttenuator = FPC.FwdFlatPowerCal.PwrCal[OUTPUT_POWER_LEVEL - 1].Atten[revtempFreqCounter + calLevelIndx * FlatPwrCalData.MAX_FLATPWRCAL_FREQ_POINTS];
@@ -1334,15 +1331,15 @@ namespace CalibrationApplication
                                         }
                                         else
                                         {
-                                            fwdAtten = (Int16)(rev_calAttenuator - ((Double)oldpowerTgt - rev_estiPower / 100) * ATTEN_COUNTS_PER_DB);
+                                            fwdAtten = (Int16)(rev_calAttenuator - (oldpowerTgt - rev_estiPower / 100) * ATTEN_COUNTS_PER_DB);
                                             if (fwdAtten > MAX_ATT)
                                             {
-                                                tempRevPwrDiff = (((Double)oldpowerTgt) * ATTEN_COUNTS_PER_DB + (fwdAtten - MAX_ATT)) / ATTEN_COUNTS_PER_DB + calPwrPtAdjust;
+                                                tempRevPwrDiff = (oldpowerTgt * ATTEN_COUNTS_PER_DB + (fwdAtten - MAX_ATT)) / ATTEN_COUNTS_PER_DB + calPwrPtAdjust;
                                                 fwdAtten = (Int16)MAX_ATT;
                                             }
                                             else if (fwdAtten < MIN_ATT)
                                             {
-                                                tempRevPwrDiff = (((Double)oldpowerTgt) * ATTEN_COUNTS_PER_DB + fwdAtten) / ATTEN_COUNTS_PER_DB + calPwrPtAdjust;
+                                                tempRevPwrDiff = (oldpowerTgt * ATTEN_COUNTS_PER_DB + fwdAtten) / ATTEN_COUNTS_PER_DB + calPwrPtAdjust;
                                                 fwdAtten = (Int16)MIN_ATT;
                                             }
                                             else
@@ -1392,8 +1389,7 @@ namespace CalibrationApplication
                         UpdateProgressPanelControlsHandler(PANEL_UPDATES.UPDATE_PBAR, true, 18000, "", "");
                         Thread.Sleep(100);
 
-                        DateTime myDate = new DateTime();
-                        myDate = DateTime.Now;
+                        DateTime myDate = DateTime.Now;
                         FPC.FwdFlatPowerCal.time_stamp.Year = (UInt32)myDate.Year;
                         FPC.FwdFlatPowerCal.time_stamp.Month = (UInt32)myDate.Month;
                         FPC.FwdFlatPowerCal.time_stamp.Date = (UInt32)myDate.Day;
@@ -1714,14 +1710,14 @@ namespace CalibrationApplication
                 }
                 else
                 {
-                    Label newStatusLabelBold = new Label();
-                    newStatusLabelBold.Text = listItems[arrListIndex];
-                    newStatusLabelBold.Size = new Size(350, 20);
-                    newStatusLabelBold.Font = regularFont;
-                    newStatusLabelBold.Location = new Point(imgX + 20, imgY);
+                    Label newStatusLabelRegular = new Label();
+                    newStatusLabelRegular.Text = listItems[arrListIndex];
+                    newStatusLabelRegular.Size = new Size(350, 20);
+                    newStatusLabelRegular.Font = regularFont;
+                    newStatusLabelRegular.Location = new Point(imgX + 20, imgY);
 
-                    PopulateWithNewLabel(newStatusLabelBold);
-                    newStatusLabelBold = null;
+                    PopulateWithNewLabel(newStatusLabelRegular);
+                    newStatusLabelRegular = null;
                 }
                 System.Threading.Thread.Sleep(25);
                 imgY += 20;
@@ -1799,7 +1795,6 @@ namespace CalibrationApplication
             // Nothing is sent unless a saved table exists and holds at least one byte.
             if (CalFile != null && CalFile.NumFlatPowerCalBytes > 0)
             {
-                fpcDataFwd = new Byte[CalFile.NumFlatPowerCalBytes];
                 fpcDataFwd = CalFile.serializableData;
                 int myTransferSize = 0;
 
