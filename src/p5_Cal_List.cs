@@ -646,31 +646,31 @@ namespace CalibrationApplication
                 Int32 powCounter = 0;
                 Boolean prevUnderPwr = false;
                 Boolean prevOverPwr = false;
-                UInt32 OUTPUT_POWER_LEVEL;
+                UInt32 outputPowerLevel;
                 Int16 fwdAtten, eventualAtten;
                 Int32 tempPwrCounter, index;
                 String minorPwrText;
 
                 // The loop runs by the constants' values: HIGH (1), then LOW (2), then MEDIUM (3).
                 // PwrCal is indexed by level - 1 in the same order.
-                for (OUTPUT_POWER_LEVEL = OUTPUT_POWER_HIGH; OUTPUT_POWER_LEVEL <= OUTPUT_POWER_MEDIUM; OUTPUT_POWER_LEVEL++)
+                for (outputPowerLevel = OUTPUT_POWER_HIGH; outputPowerLevel <= OUTPUT_POWER_MEDIUM; outputPowerLevel++)
                 {
                     // calPointTotal is only the number of measured points shown in the progress
                     // text. calPwrPtAdjust is a fixed dB offset added to stored powers for that
                     // level.
-                    if (OUTPUT_POWER_LEVEL == OUTPUT_POWER_HIGH)
+                    if (outputPowerLevel == OUTPUT_POWER_HIGH)
                     {
                         calPwrPtAdjust = 0;
                         calPointCounter = 0;
                         calPointTotal = 2;
                     }
-                    else if (OUTPUT_POWER_LEVEL == OUTPUT_POWER_LOW)
+                    else if (outputPowerLevel == OUTPUT_POWER_LOW)
                     {
                         calPointCounter = 0;
                         calPointTotal = 1;
                         calPwrPtAdjust = -0.02;
                     }
-                    else if (OUTPUT_POWER_LEVEL == OUTPUT_POWER_MEDIUM)
+                    else if (outputPowerLevel == OUTPUT_POWER_MEDIUM)
                     {
                         calPointCounter = 0;
                         calPointTotal = 1;
@@ -683,7 +683,7 @@ namespace CalibrationApplication
 
                     // This call must come before the attenuator is seeded. It sets
                     // INITIAL_DAC_VALUE and calLevelIndx for the level.
-                    str = calPwrListDiscrete(OUTPUT_POWER_LEVEL,
+                    str = calPwrListDiscrete(outputPowerLevel,
                                                              ref VSV_Powers,
                                                              ref VSV_numPwrPoints,
                                                              ref calLevelIndx);
@@ -692,10 +692,10 @@ namespace CalibrationApplication
 
                     fwdLastCalPtIdx = calLevelIndx;
 
-                    MobiusUSB.WriteOutputLevel(OUTPUT_POWER_LEVEL);  
+                    MobiusUSB.WriteOutputLevel(outputPowerLevel);  
                     Thread.Sleep(150);
                     // The point count fits a byte only because every level uses at most 20 points.
-                    FPC.FwdFlatPowerCal.PwrCal[OUTPUT_POWER_LEVEL - 1].PwrPoints = (Byte)VSV_numPwrPoints;
+                    FPC.FwdFlatPowerCal.PwrCal[outputPowerLevel - 1].PwrPoints = (Byte)VSV_numPwrPoints;
 
                     for (tempPwrCounter = 0; tempPwrCounter < VSV_numPwrPoints; tempPwrCounter++)
                     {
@@ -715,7 +715,7 @@ namespace CalibrationApplication
 
                         // Targets are stored in hundredths of a dBm. Example: -4.0 dBm is stored
                         // as -400.
-                        FPC.FwdFlatPowerCal.PwrCal[OUTPUT_POWER_LEVEL - 1].TargetPwr[tempPwrCounter] = (Int16)(VSV_Powers[tempPwrCounter] * 100);
+                        FPC.FwdFlatPowerCal.PwrCal[outputPowerLevel - 1].TargetPwr[tempPwrCounter] = (Int16)(VSV_Powers[tempPwrCounter] * 100);
                        
                        
 
@@ -1107,8 +1107,8 @@ namespace CalibrationApplication
                             // power-point index * MAX_FLATPWRCAL_FREQ_POINTS. Each power row
                             // therefore holds at most that many frequencies, and
                             // VSV_numFreqPoints must stay within that or rows overlap.
-                            FPC.FwdFlatPowerCal.PwrCal[OUTPUT_POWER_LEVEL - 1].Pwr[index + tempPwrCounter * FlatPwrCalData.MAX_FLATPWRCAL_FREQ_POINTS] = (Int16)(tempRevPwrDiff * 100);
-                            FPC.FwdFlatPowerCal.PwrCal[OUTPUT_POWER_LEVEL - 1].Atten[index + tempPwrCounter * FlatPwrCalData.MAX_FLATPWRCAL_FREQ_POINTS] = (UInt16)fwdAtten;
+                            FPC.FwdFlatPowerCal.PwrCal[outputPowerLevel - 1].Pwr[index + tempPwrCounter * FlatPwrCalData.MAX_FLATPWRCAL_FREQ_POINTS] = (Int16)(tempRevPwrDiff * 100);
+                            FPC.FwdFlatPowerCal.PwrCal[outputPowerLevel - 1].Atten[index + tempPwrCounter * FlatPwrCalData.MAX_FLATPWRCAL_FREQ_POINTS] = (UInt16)fwdAtten;
                         
                             // Progress is 20000 spread over frequencies times 55 power points. The
                             // integer division happens first, so the share per point is truncated.
@@ -1139,7 +1139,7 @@ namespace CalibrationApplication
                         // row 19 is filled from it. That is why calPointTotal is 2 for HIGH.
                         if (passThrough)
                         {
-                            if (OUTPUT_POWER_LEVEL == OUTPUT_POWER_HIGH)
+                            if (outputPowerLevel == OUTPUT_POWER_HIGH)
                             {
                                 for (Int32 revTempPwrCounter = fwdFirstCalPtIdx; revTempPwrCounter < fwdLastCalPtIdx; revTempPwrCounter++)
                                 {
@@ -1149,7 +1149,7 @@ namespace CalibrationApplication
                                         FPC.FwdFlatPowerCal.Freq[revtempFreqCounter] = (UInt32)(currentFrequency * TEN_HZ_PER_MHZ); // in Hz 1/10
 
                                         oldpowerTgt = VSV_Powers[revTempPwrCounter];
-                                        FPC.FwdFlatPowerCal.PwrCal[OUTPUT_POWER_LEVEL - 1].TargetPwr[revTempPwrCounter] = (Int16)(VSV_Powers[revTempPwrCounter] * 100);
+                                        FPC.FwdFlatPowerCal.PwrCal[outputPowerLevel - 1].TargetPwr[revTempPwrCounter] = (Int16)(VSV_Powers[revTempPwrCounter] * 100);
 
                                         tempRevPwrDiff = oldpowerTgt;
                  
@@ -1157,8 +1157,8 @@ namespace CalibrationApplication
                                         // not the estimated ones.
                                         sw.WriteLine(str + "," + oldpowerTgt.ToString() + "," + currentPower.ToString() + "," + currentFrequency.ToString() + "," + fwdAtten.ToString() + "," + ((Int32)(currentPower * 100)).ToString() + "," + ((Int32)(currentFrequency * TEN_HZ_PER_MHZ)).ToString());
 
-                                        rev_estiPower = FPC.FwdFlatPowerCal.PwrCal[OUTPUT_POWER_LEVEL - 1].Pwr[revtempFreqCounter + calLevelIndx * FlatPwrCalData.MAX_FLATPWRCAL_FREQ_POINTS];
-                                        rev_calAttenuator = FPC.FwdFlatPowerCal.PwrCal[OUTPUT_POWER_LEVEL - 1].Atten[revtempFreqCounter + calLevelIndx * FlatPwrCalData.MAX_FLATPWRCAL_FREQ_POINTS];
+                                        rev_estiPower = FPC.FwdFlatPowerCal.PwrCal[outputPowerLevel - 1].Pwr[revtempFreqCounter + calLevelIndx * FlatPwrCalData.MAX_FLATPWRCAL_FREQ_POINTS];
+                                        rev_calAttenuator = FPC.FwdFlatPowerCal.PwrCal[outputPowerLevel - 1].Atten[revtempFreqCounter + calLevelIndx * FlatPwrCalData.MAX_FLATPWRCAL_FREQ_POINTS];
 
                                         //proceed to do a linear interpolation for the rest of the content
                                         if (rev_calAttenuator >= MAX_ATT)
@@ -1237,8 +1237,8 @@ namespace CalibrationApplication
                                             }
                                         }
                 
-                                        FPC.FwdFlatPowerCal.PwrCal[OUTPUT_POWER_LEVEL - 1].Pwr[revtempFreqCounter + revTempPwrCounter * FlatPwrCalData.MAX_FLATPWRCAL_FREQ_POINTS] = (Int16)(tempRevPwrDiff * 100);
-                                        FPC.FwdFlatPowerCal.PwrCal[OUTPUT_POWER_LEVEL - 1].Atten[revtempFreqCounter + revTempPwrCounter * FlatPwrCalData.MAX_FLATPWRCAL_FREQ_POINTS] = (UInt16)fwdAtten;
+                                        FPC.FwdFlatPowerCal.PwrCal[outputPowerLevel - 1].Pwr[revtempFreqCounter + revTempPwrCounter * FlatPwrCalData.MAX_FLATPWRCAL_FREQ_POINTS] = (Int16)(tempRevPwrDiff * 100);
+                                        FPC.FwdFlatPowerCal.PwrCal[outputPowerLevel - 1].Atten[revtempFreqCounter + revTempPwrCounter * FlatPwrCalData.MAX_FLATPWRCAL_FREQ_POINTS] = (UInt16)fwdAtten;
 
                                         percentComplete = progressBar1.Maximum / (VSV_numFreqPoints * VSV_TOTAL_PWRPTS) * (VSV_numFreqPoints * revTempPwrCounter + revtempFreqCounter + 1);
                                         UpdateProgressPanelControlsHandler(PANEL_UPDATES.UPDATE_PBAR, true, percentComplete + calcProgressBValue, "", "");
@@ -1278,14 +1278,14 @@ namespace CalibrationApplication
                                         FPC.FwdFlatPowerCal.Freq[revtempFreqCounter] = (UInt32)(currentFrequency * TEN_HZ_PER_MHZ); // in Hz 1/10
 
                                         oldpowerTgt = VSV_Powers[revTempPwrCounter];
-                                        FPC.FwdFlatPowerCal.PwrCal[OUTPUT_POWER_LEVEL - 1].TargetPwr[revTempPwrCounter] = (Int16)(VSV_Powers[revTempPwrCounter] * 100);
+                                        FPC.FwdFlatPowerCal.PwrCal[outputPowerLevel - 1].TargetPwr[revTempPwrCounter] = (Int16)(VSV_Powers[revTempPwrCounter] * 100);
 
                                         tempRevPwrDiff = oldpowerTgt;
                  
                                         sw.WriteLine(str + "," + oldpowerTgt.ToString() + "," + currentPower.ToString() + "," + currentFrequency.ToString() + "," + fwdAtten.ToString() + "," + ((Int32)(currentPower * 100)).ToString() + "," + ((Int32)(currentFrequency * TEN_HZ_PER_MHZ)).ToString());
 
-                                        rev_estiPower = FPC.FwdFlatPowerCal.PwrCal[OUTPUT_POWER_LEVEL - 1].Pwr[revtempFreqCounter + calLevelIndx * FlatPwrCalData.MAX_FLATPWRCAL_FREQ_POINTS];
-                                        rev_calAttenuator = FPC.FwdFlatPowerCal.PwrCal[OUTPUT_POWER_LEVEL - 1].Atten[revtempFreqCounter + calLevelIndx * FlatPwrCalData.MAX_FLATPWRCAL_FREQ_POINTS];
+                                        rev_estiPower = FPC.FwdFlatPowerCal.PwrCal[outputPowerLevel - 1].Pwr[revtempFreqCounter + calLevelIndx * FlatPwrCalData.MAX_FLATPWRCAL_FREQ_POINTS];
+                                        rev_calAttenuator = FPC.FwdFlatPowerCal.PwrCal[outputPowerLevel - 1].Atten[revtempFreqCounter + calLevelIndx * FlatPwrCalData.MAX_FLATPWRCAL_FREQ_POINTS];
 
                                         //proceed to do a linear interpolation for the rest of the content
                                         if (rev_calAttenuator >= MAX_ATT)
@@ -1349,8 +1349,8 @@ namespace CalibrationApplication
                                             }
                                         }
                 
-                                        FPC.FwdFlatPowerCal.PwrCal[OUTPUT_POWER_LEVEL - 1].Pwr[revtempFreqCounter + revTempPwrCounter * FlatPwrCalData.MAX_FLATPWRCAL_FREQ_POINTS] = (Int16)(tempRevPwrDiff * 100);
-                                        FPC.FwdFlatPowerCal.PwrCal[OUTPUT_POWER_LEVEL - 1].Atten[revtempFreqCounter + revTempPwrCounter * FlatPwrCalData.MAX_FLATPWRCAL_FREQ_POINTS] = (UInt16)fwdAtten;
+                                        FPC.FwdFlatPowerCal.PwrCal[outputPowerLevel - 1].Pwr[revtempFreqCounter + revTempPwrCounter * FlatPwrCalData.MAX_FLATPWRCAL_FREQ_POINTS] = (Int16)(tempRevPwrDiff * 100);
+                                        FPC.FwdFlatPowerCal.PwrCal[outputPowerLevel - 1].Atten[revtempFreqCounter + revTempPwrCounter * FlatPwrCalData.MAX_FLATPWRCAL_FREQ_POINTS] = (UInt16)fwdAtten;
 
                                         percentComplete = progressBar1.Maximum / (VSV_numFreqPoints * VSV_TOTAL_PWRPTS) * (VSV_numFreqPoints * revTempPwrCounter + revtempFreqCounter + 1);
                                         UpdateProgressPanelControlsHandler(PANEL_UPDATES.UPDATE_PBAR, true, percentComplete + calcProgressBValue, "", "");
@@ -1372,7 +1372,7 @@ namespace CalibrationApplication
                     }// end of Second level (for int tempPwrCounter --> for FwdPwrLvls:VSV_numPwrPoints)
                     calcProgressBValue += percentComplete;
 
-                }// end of First level (for OUTPUT_POWER_LEVEL --> HIGH, LOW, MEDIUM)
+                }// end of First level (for outputPowerLevel --> HIGH, LOW, MEDIUM)
                 
                 
                     if (!bCancel)
